@@ -4,9 +4,7 @@ using System.IO;
 using System.Xml;
 using System.Threading;
 using WebEcs;
-using AutoDialog;
-using NativeWin32;
-using IeDriver;
+using static WebEcs.AutoDialog;
 
 namespace WebEcs
 {
