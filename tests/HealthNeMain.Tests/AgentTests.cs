@@ -1,5 +1,8 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace WebEcs.Tests
@@ -34,6 +37,100 @@ namespace WebEcs.Tests
                 string sLastLine = WorkingFolder.Read(WebEcsBase.WEB_ECS_CAPTURE_LOG).Trim().Split('\n').Last();
                 Assert.EndsWith("Could Not determine Operating System!</LogMessage>", sLastLine);
             }
+        }
+
+        [Fact]
+        public void UploadJobSendsTheInterchangeAndKeepsTheInvalidFile()
+        {
+            using (new WorkingFolder())
+            {
+                ProviderSite.ProviderSite site = StartSite();
+                try
+                {
+                    Directory.CreateDirectory("upload");
+                    File.WriteAllText(Path.Combine("upload", "claims.x12"), "ISA*00*          *00*          *ZZ*SENDER~");
+                    File.WriteAllText(Path.Combine("upload", "notes.txt"), "not a claims file");
+                    HealthNeMain agent = StartAgent("secret");
+
+                    if (agent.NavigateToWebsite() && agent.LoginToWebsite())
+                    {
+                        if (agent.NavigateToUploadPage())
+                        {
+                            agent.UploadClaimsFile();
+                        }
+                        agent.LogoutFromWebsite();
+                    }
+                    agent.QuitWebAgent();
+
+                    Assert.Equal("ISA*00*          *00*          *ZZ*SENDER~", File.ReadAllText(Path.Combine("site", "claims.x12")));
+                    Assert.False(File.Exists(Path.Combine("upload", "claims.x12")));
+                    Assert.True(File.Exists(Path.Combine("upload", "notes.txt")));
+                    string sCapture = WorkingFolder.Read(WebEcsBase.WEB_ECS_CAPTURE_LOG);
+                    Assert.Matches("claims.x12' was successfully uploaded", sCapture);
+                    Assert.Matches("notes.txt' is invalid", sCapture);
+                    Assert.Contains("Finished Successfully", sCapture);
+                    Assert.True(File.Exists(WebEcsBase.WEB_ECS_DONE_FILE));
+                }
+                finally
+                {
+                    site.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordFailsLoginWithErrorType5()
+        {
+            using (new WorkingFolder())
+            {
+                ProviderSite.ProviderSite site = StartSite();
+                try
+                {
+                    HealthNeMain agent = StartAgent("wrong");
+
+                    Assert.True(agent.NavigateToWebsite());
+                    Assert.False(agent.LoginToWebsite());
+                    Assert.Contains("<ErrorType>5</ErrorType>", WorkingFolder.Read(WebEcsBase.WEB_ECS_ERROR_FILE));
+                }
+                finally
+                {
+                    site.Stop();
+                }
+            }
+        }
+
+        // The provider website stand-in, on a free port, with the account provider01/secret.
+        private static ProviderSite.ProviderSite StartSite()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int iPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            Directory.CreateDirectory("site");
+            ProviderSite.ProviderSite site = new ProviderSite.ProviderSite(iPort, "site", new Dictionary<string, string> { { "provider01", "secret" } });
+            site.Start();
+            WorkingFolder.WriteSiteScript("<LoginUrl>http://127.0.0.1:" + iPort + "/login/</LoginUrl>\n<UploadUrl>http://127.0.0.1:" + iPort
+                + "/Provider/CFT.aspx</UploadUrl>\n<UploadDirectory>upload</UploadDirectory>\n<DownloadDirectory>download</DownloadDirectory>");
+            return site;
+        }
+
+        // The agent as its constructor joins it up to the website, which stops at the OS check
+        // here: the start-up script is read after construction, and the IE driver and the
+        // watchers are started as in transmit mode 0.
+        private static HealthNeMain StartAgent(string sPassword)
+        {
+            HealthNeMain agent = new HealthNeMain();
+            WorkingFolder.WriteStartupScript("provider01", sPassword, "0");
+            agent.GetStartupInformation();
+            agent.webScript = new WebScript();
+            agent.webScript.InitializeWebScript();
+            agent.ieDriver = new IeDriver();
+            agent.ieDriver.InitializeCaptureLog(agent.XmlCaptureWriter);
+            agent.CheckIfAndMakeIeVisible(agent.ieDriver);
+            agent.autoIePopUp = new AutoDialog.AutoIePopUp(agent, agent.ieDriver);
+            agent.checkUserAbort = new WebEcsBase.CheckForUserAbort(agent, agent.ieDriver);
+            return agent;
         }
     }
 }
