@@ -229,7 +229,10 @@ namespace WebEcs
 				Thread.Sleep(1000);
 
 				//check for IE 7 security certificate error
-				CheckForIe7SecurityCertificateError(ieDriver);
+				if (CheckForIe7SecurityCertificateError(ieDriver))
+				{
+					return false;
+				}
 				//check for url not found error
 				if (CheckForUrlNotRetrievedError(ieDriver, webScript.sHneDirectLoginUrl))
 				{

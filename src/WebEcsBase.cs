@@ -740,7 +740,6 @@ namespace WebEcs
             try
             {
                 String sWebsteWarningMiServer = "There is a problem with this website's security certificate.";
-                String sWebsiteContinueMiServer = "Continue to this website (not recommended).";
 
                 //
                 // Does this warning exist?
@@ -749,10 +748,8 @@ namespace WebEcs
                 
                 if (ieDriver.CheckPageForError(sWebsteWarningMiServer))
                 {
-                    WriteCaptureFile("Certification error page seen, continuing to website", 0);
-
-                    ieDriver.ClickLink(sWebsiteContinueMiServer, true);
-                    Thread.Sleep(1000);
+                    WriteCaptureFile("Certification error page seen, not continuing to website", 0);
+                    WriteErrorFile("The website's security certificate is not valid, not continuing to website", URL_ACCESS_ERROR);
 
                     return true;
                 }

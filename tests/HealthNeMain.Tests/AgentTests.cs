@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace WebEcs.Tests
@@ -99,13 +101,57 @@ namespace WebEcs.Tests
             }
         }
 
-        // The provider website stand-in, on a free port, with the account provider01/secret.
-        private static ProviderSite.ProviderSite StartSite()
+        [Fact]
+        public void CertificateWarningPageEndsTheVisitWithoutGoingOn()
+        {
+            using (new WorkingFolder())
+            {
+                ProviderSite.ProviderSite site = StartSite();
+                HttpListener warningPage = new HttpListener();
+                try
+                {
+                    HealthNeMain agent = StartAgent("secret");
+                    // Internet Explorer's own page for a certificate it does not trust, whose link
+                    // would go on to the login page.
+                    string sWarningUrl = "http://127.0.0.1:" + FreePort() + "/";
+                    warningPage.Prefixes.Add(sWarningUrl);
+                    warningPage.Start();
+                    Task.Run(() =>
+                    {
+                        HttpListenerContext context = warningPage.GetContext();
+                        byte[] abPage = Encoding.UTF8.GetBytes("<html><head><title>Certificate Error: Navigation Blocked</title></head><body>"
+                            + "<p>There is a problem with this website's security certificate.</p><a href=\"" + agent.webScript.sHneDirectLoginUrl
+                            + "\">Continue to this website (not recommended).</a></body></html>");
+                        context.Response.OutputStream.Write(abPage, 0, abPage.Length);
+                        context.Response.Close();
+                    });
+                    agent.webScript.sHneDirectLoginUrl = sWarningUrl;
+
+                    Assert.False(agent.NavigateToWebsite());
+                    Assert.Equal("Certificate Error: Navigation Blocked", agent.ieDriver.GetLocationName());
+                    Assert.Contains("<ErrorType>3</ErrorType>", WorkingFolder.Read(WebEcsBase.WEB_ECS_ERROR_FILE));
+                }
+                finally
+                {
+                    warningPage.Close();
+                    site.Stop();
+                }
+            }
+        }
+
+        private static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int iPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            return iPort;
+        }
+
+        // The provider website stand-in, on a free port, with the account provider01/secret.
+        private static ProviderSite.ProviderSite StartSite()
+        {
+            int iPort = FreePort();
 
             Directory.CreateDirectory("site");
             ProviderSite.ProviderSite site = new ProviderSite.ProviderSite(iPort, "site", new Dictionary<string, string> { { "provider01", "secret" } });
