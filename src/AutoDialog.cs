@@ -300,7 +300,7 @@ namespace WebEcs
 
             try
             {
-                hIeSnapshot = NativeWin32.CreateToolhelp32Snapshot(NativeWin32.TH32CS_SNAPPROCESS, 0);
+                hIeSnapshot = NativeWin32.CreateToolhelp32Snapshot(NativeWin32.TH32CS_SNAPPROCESS | NativeWin32.TH32CS_SNAPTHREAD, 0);
                 oProcess = new NativeWin32.PROCESSENTRY32();
                 oProcess.dwSize = (uint)Marshal.SizeOf(typeof(NativeWin32.PROCESSENTRY32));
                 if (!NativeWin32.Process32First(hIeSnapshot, ref oProcess))
@@ -607,6 +607,9 @@ namespace WebEcs
                 if (sTitle.Equals(sMsIeWarningDialog) || sTitle.Equals(sIeMessageDialog) || sTitle.Equals(sWindowsIeDialog) || sTitle.Equals(sMessageFromWebPageDialog))
                 {
                     bCaughtMessageDialog = true;
+                    bCaughtButtonOk = false;
+                    bCaughtButtonYes = false;
+                    hWndChildButton = IntPtr.Zero;
                     NativeWin32.WndEnumProc CallBack = new NativeWin32.WndEnumProc(EnumThreadChildWindowsProc);
                     NativeWin32.EnumChildWindows(hWnd, CallBack, IntPtr.Zero);
                 }
@@ -655,9 +658,9 @@ namespace WebEcs
                     {
                         if (bCaughtButtonOk || bCaughtButtonYes)
                         {
-                            BringWindowToForeground(NativeWin32.GetParent(hWnd));
-                            NativeWin32.SendMessage(hWnd, NativeWin32.WM_LBUTTONDOWN, 0, 0);
-                            NativeWin32.SendMessage(hWnd, NativeWin32.WM_LBUTTONUP, 0, 0);
+                            BringWindowToForeground(NativeWin32.GetParent(hWndChildButton));
+                            NativeWin32.SendMessage(hWndChildButton, NativeWin32.WM_LBUTTONDOWN, 0, 0);
+                            NativeWin32.SendMessage(hWndChildButton, NativeWin32.WM_LBUTTONUP, 0, 0);
                         }
                     }
                 }
@@ -922,6 +925,7 @@ namespace WebEcs
                     if (SearchForDialog(sFileDownloadDialog) || SearchForDialog(sFileSecurityDialog))
                     {
                         bFileDownloadDialogSeen = true;
+                        iTimeCounter = 0;
                         System.Threading.Thread.Sleep(100);
                         AutomateDialogButton(sFileDownloadDialog, sSaveButton, CONTROL_ID_XP_SAVE_BUTTON, CONTROL_ID_VISTA_SAVE_BUTTON);
                         AutomateDialogButton(sFileSecurityDialog, sSaveButton, CONTROL_ID_XP_SAVE_BUTTON, CONTROL_ID_VISTA_SAVE_BUTTON);
@@ -937,6 +941,7 @@ namespace WebEcs
                     if (SearchForDialog(sFileSaveAsDialog))
                     {
                         bFileSaveAsDialogSeen = true;
+                        iTimeCounter = 0;
                         System.Threading.Thread.Sleep(100);
                         AutomateDialogButton(sFileSaveAsDialog, sSaveButton, CONTROL_ID_SAVE_AS_BUTTON);
 
@@ -951,6 +956,7 @@ namespace WebEcs
                     if (SearchForDialog(sDownloadCompleteDialog))
                     {
                         bDownloadCompleteDialogSeen = true;
+                        iTimeCounter = 0;
                         System.Threading.Thread.Sleep(100);
                         AutomateDialogButton(sDownloadCompleteDialog, sCloseButton, CONTROL_ID_CLOSE_BUTTON);
 
@@ -990,12 +996,12 @@ namespace WebEcs
                         webBase.WriteCaptureFile("File '" + sFileName + "' downloaded to '" + sDirectory + "'", 0);
                         bWaitFlag = false;
                     }
-                    if (!bFileDownloadDialogSeen)
+                    if (bWaitFlag)
                     {
                         iTimeCounter++;
                         if (iTimeCounter >= (iInitialWait * 2))
                         {
-                            webBase.WriteCaptureFile("Time out waiting for download process to start", 0);
+                            webBase.WriteCaptureFile("Time out waiting for file '" + sFileName + "' to download", 0);
                             bWaitFlag = false;
                         }
                         System.Threading.Thread.Sleep(500);

@@ -17,9 +17,10 @@ namespace WebEcs
         public const int SMTO_ABORTIFHUNG = 0x0002;
 
         //
-        // Tool help snapshot of the running processes
+        // Tool help snapshot of the running processes and their threads
         //
         public const uint TH32CS_SNAPPROCESS = 0x00000002;
+        public const uint TH32CS_SNAPTHREAD = 0x00000004;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
         public struct STRINGBUFFER
