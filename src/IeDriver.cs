@@ -36,9 +36,12 @@ namespace WebEcs
         {
             if (XmlCaptureWriter != null)
             {
-                String sTime = "[" + DateTime.Now.ToLongTimeString() + "] ";
-                XmlCaptureWriter.WriteElementString(WebEcsBase.WEBSITE_LOG_MESSAGE, sTime + sMessage);
-                XmlCaptureWriter.Flush();
+                lock (XmlCaptureWriter)
+                {
+                    String sTime = "[" + DateTime.Now.ToLongTimeString() + "] ";
+                    XmlCaptureWriter.WriteElementString(WebEcsBase.WEBSITE_LOG_MESSAGE, sTime + sMessage);
+                    XmlCaptureWriter.Flush();
+                }
             }
         }
 

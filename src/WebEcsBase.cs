@@ -134,29 +134,35 @@ namespace WebEcs
 
         public void WriteCaptureFile(string sLogMessage, int iMode)
         {
-            if (iMode == 1)
+            //
+            // The abort and dialog timers write here from their own threads, one writer at a time
+            //
+            lock (XmlCaptureWriter)
             {
-                XmlCaptureWriter.Formatting = Formatting.Indented;
-            }
+                if (iMode == 1)
+                {
+                    XmlCaptureWriter.Formatting = Formatting.Indented;
+                }
 
-            if (iMode == 3)
-            {
-                XmlCaptureWriter.WriteElementString(CAPTURE_LOG_MESSAGE, sLogMessage);
-            }
-            else
-            {
+                if (iMode == 3)
+                {
+                    XmlCaptureWriter.WriteElementString(CAPTURE_LOG_MESSAGE, sLogMessage);
+                }
+                else
+                {
                 
-                String sMessage = "[" + DateTime.Now.ToLongTimeString() + "] ";
-                XmlCaptureWriter.WriteElementString(CAPTURE_LOG_MESSAGE, sMessage + sLogMessage);
-            }
+                    String sMessage = "[" + DateTime.Now.ToLongTimeString() + "] ";
+                    XmlCaptureWriter.WriteElementString(CAPTURE_LOG_MESSAGE, sMessage + sLogMessage);
+                }
 
-            if (iMode == 2)
-            {
-                XmlCaptureWriter.Close();
-            }
-            else
-            {
-                XmlCaptureWriter.Flush();
+                if (iMode == 2)
+                {
+                    XmlCaptureWriter.Close();
+                }
+                else
+                {
+                    XmlCaptureWriter.Flush();
+                }
             }
         }
 
@@ -439,8 +445,8 @@ namespace WebEcs
                         WriteCaptureFile("Setting file extension '" + sDownloadTypeEntry + "' as a recognized file type in the Windows registry", 0);
                         AssocRegKey = Registry.ClassesRoot.CreateSubKey(sTypeKeyString);
                         AssocRegKey.SetValue("", "WordPad" + ".Document" + ".1");
-                        AssocRegKey.Close();
                     }
+                    AssocRegKey.Close();
 
                     String sLMTypeKeyString = @"Software\Classes\" + sDownloadTypeEntry;
                     LMRegKey = Registry.LocalMachine.OpenSubKey(sLMTypeKeyString, true);
@@ -450,8 +456,8 @@ namespace WebEcs
                         WriteCaptureFile("Setting file extension '" + sDownloadTypeEntry + "' as a recognized file type in the Windows registry", 0);
                         LMRegKey = Registry.LocalMachine.CreateSubKey(sLMTypeKeyString);
                         LMRegKey.SetValue("", "WordPad" + ".Document" + ".1");
-                        LMRegKey.Close();
                     }
+                    LMRegKey.Close();
                 }
             }
             catch (Exception exception)
@@ -615,7 +621,7 @@ namespace WebEcs
                     if (ProtocolRegKey == null)
                     {
                         ProtocolRegKey = MTURegKey.CreateSubKey("Protocols");
-                        ProtocolRegKey.CreateSubKey("0");
+                        ProtocolRegKey.CreateSubKey("0").Close();
                         ZeroRegKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\NdisWan\Parameters\Protocols\0", true);
                         ZeroRegKey.SetValue("PPPProtocolType", 33);
                         ZeroRegKey.SetValue("ProtocolMTU", 1480);
@@ -930,10 +936,10 @@ namespace WebEcs
                         iDateCounter = iDateCounter - 300000;
                         bYearChange = false;
                     }
-                    else if (sMonthString.Equals("31"))
+                    else if (sFormatDate.Length >= 7 && sFormatDate.Length <= 8 && Convert.ToInt32(sMonthString) >= DateTime.DaysInMonth(Convert.ToInt32(sYearString), Convert.ToInt32(sDayString)))
                     {
                         iDateCounter = iDateCounter + 1000000;
-                        iDateCounter = iDateCounter - 300000;
+                        iDateCounter = iDateCounter - (Convert.ToInt32(sMonthString) - 1) * 10000;
                     }
                     else
                     {

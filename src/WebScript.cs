@@ -100,6 +100,8 @@ namespace WebEcs
 						ProcessXmlElement(xtrReader);
 					}
 				}
+
+				xtrReader.Close();
 			}
 		}
 		
