@@ -113,6 +113,7 @@ namespace WebEcs.Tests
                     HealthNeMain agent = StartAgent("secret");
                     // Internet Explorer's own page for a certificate it does not trust, whose link
                     // would go on to the login page.
+                    string sLoginUrl = agent.webScript.sHneDirectLoginUrl;
                     string sWarningUrl = "http://127.0.0.1:" + FreePort() + "/";
                     warningPage.Prefixes.Add(sWarningUrl);
                     warningPage.Start();
@@ -120,7 +121,7 @@ namespace WebEcs.Tests
                     {
                         HttpListenerContext context = warningPage.GetContext();
                         byte[] abPage = Encoding.UTF8.GetBytes("<html><head><title>Certificate Error: Navigation Blocked</title></head><body>"
-                            + "<p>There is a problem with this website's security certificate.</p><a href=\"" + agent.webScript.sHneDirectLoginUrl
+                            + "<p>There is a problem with this website's security certificate.</p><a href=\"" + sLoginUrl
                             + "\">Continue to this website (not recommended).</a></body></html>");
                         context.Response.OutputStream.Write(abPage, 0, abPage.Length);
                         context.Response.Close();
