@@ -398,7 +398,7 @@ namespace WebEcs
                 }
                 else
                 {
-                    WriteCaptureFile("Running Internet Explorer version " + iIeVersion + "", 0);
+                    WriteCaptureFile("Running Internet Explorer version " + iIeVersion, 0);
                     return true;
                 }
             }
@@ -437,14 +437,13 @@ namespace WebEcs
                         break;
                     }
 
-                    String sTypeKeyString = @"" + sDownloadTypeEntry;
-                    AssocRegKey = Registry.ClassesRoot.OpenSubKey(sTypeKeyString, true);
+                    AssocRegKey = Registry.ClassesRoot.OpenSubKey(sDownloadTypeEntry, true);
 
                     if (AssocRegKey == null)
                     {
                         WriteCaptureFile("Setting file extension '" + sDownloadTypeEntry + "' as a recognized file type in the Windows registry", 0);
-                        AssocRegKey = Registry.ClassesRoot.CreateSubKey(sTypeKeyString);
-                        AssocRegKey.SetValue("", "WordPad" + ".Document" + ".1");
+                        AssocRegKey = Registry.ClassesRoot.CreateSubKey(sDownloadTypeEntry);
+                        AssocRegKey.SetValue("", "WordPad.Document.1");
                     }
                     AssocRegKey.Close();
 
@@ -455,7 +454,7 @@ namespace WebEcs
                     {
                         WriteCaptureFile("Setting file extension '" + sDownloadTypeEntry + "' as a recognized file type in the Windows registry", 0);
                         LMRegKey = Registry.LocalMachine.CreateSubKey(sLMTypeKeyString);
-                        LMRegKey.SetValue("", "WordPad" + ".Document" + ".1");
+                        LMRegKey.SetValue("", "WordPad.Document.1");
                     }
                     LMRegKey.Close();
                 }
@@ -745,14 +744,14 @@ namespace WebEcs
         {
             try
             {
-                String sWebsteWarningMiServer = "There is a problem with this website's security certificate.";
+                String sCertificateWarning = "There is a problem with this website's security certificate.";
 
                 //
                 // Does this warning exist?
                 //
                 WriteCaptureFile("Checking for security certification error page", 0);
                 
-                if (ieDriver.CheckPageForError(sWebsteWarningMiServer))
+                if (ieDriver.CheckPageForError(sCertificateWarning))
                 {
                     WriteCaptureFile("Certification error page seen, not continuing to website", 0);
                     WriteErrorFile("The website's security certificate is not valid, not continuing to website", URL_ACCESS_ERROR);
@@ -808,15 +807,14 @@ namespace WebEcs
         {
             try
             {
-                DirectoryInfo Directory = new DirectoryInfo(sDirectory);
-                FileInfo[] alFiles = Directory.GetFiles("*");
+                DirectoryInfo diDirectory = new DirectoryInfo(sDirectory);
+                FileInfo[] fiFileArray = diDirectory.GetFiles("*");
 
                 WriteCaptureFile("Emptying directory " + sDirectory + " of all files", 0);
 
-                for (int i = 0; i < alFiles.Length; i++)
+                for (int i = 0; i < fiFileArray.Length; i++)
                 {
-                    FileInfo File = alFiles[i];
-                    File.Delete();
+                    fiFileArray[i].Delete();
                 }
 
                 return true;
@@ -857,8 +855,8 @@ namespace WebEcs
                     }
 
                     String sFormatDate = Convert.ToString(iDateCounter, 10);
-                    String sDayString = "00";
                     String sMonthString = "00";
+                    String sDayString = "00";
                     String sYearString = "0000";
                     String sDirectoryFormatDate = "";
 
@@ -866,30 +864,30 @@ namespace WebEcs
                     {
                         if (iFormatMode == 2)
                         {
-                            sDayString = sFormatDate.Substring(0, 1);
-                            sMonthString = sFormatDate.Substring(1, 2);
+                            sMonthString = sFormatDate.Substring(0, 1);
+                            sDayString = sFormatDate.Substring(1, 2);
                             sYearString = sFormatDate.Substring(3, 4);
-                            sDirectoryFormatDate = sYearString + "/" + "0" + sDayString + "/" + sMonthString;
+                            sDirectoryFormatDate = sYearString + "/" + "0" + sMonthString + "/" + sDayString;
                             alDateRange.Add(sDirectoryFormatDate);
                         }
                         else if (iFormatMode == 1)
                         {
-                            sDayString = sFormatDate.Substring(0, 1);
-                            sMonthString = sFormatDate.Substring(1, 2);
+                            sMonthString = sFormatDate.Substring(0, 1);
+                            sDayString = sFormatDate.Substring(1, 2);
                             sYearString = sFormatDate.Substring(3, 4);
-                            sDirectoryFormatDate = "0" + sDayString + "-" + sMonthString + "-" + sYearString;
+                            sDirectoryFormatDate = "0" + sMonthString + "-" + sDayString + "-" + sYearString;
                             alDateRange.Add(sDirectoryFormatDate);
                         }
                         else
                         {
-                            sDayString = sFormatDate.Substring(0, 1);
-                            sMonthString = sFormatDate.Substring(1, 2);
-                            if (sMonthString.StartsWith("0"))
+                            sMonthString = sFormatDate.Substring(0, 1);
+                            sDayString = sFormatDate.Substring(1, 2);
+                            if (sDayString.StartsWith("0"))
                             {
-                                sMonthString = sMonthString.Remove(0, 1);
+                                sDayString = sDayString.Remove(0, 1);
                             }
                             sYearString = sFormatDate.Substring(3, 4);
-                            sDirectoryFormatDate = sDayString + "/" + sMonthString + "/" + sYearString;
+                            sDirectoryFormatDate = sMonthString + "/" + sDayString + "/" + sYearString;
                             alDateRange.Add(sDirectoryFormatDate);
                         }
 
@@ -899,47 +897,47 @@ namespace WebEcs
                     {
                         if (iFormatMode == 2)
                         {
-                            sDayString = sFormatDate.Substring(0, 2);
-                            sMonthString = sFormatDate.Substring(2, 2);
+                            sMonthString = sFormatDate.Substring(0, 2);
+                            sDayString = sFormatDate.Substring(2, 2);
                             sYearString = sFormatDate.Substring(4, 4);
-                            sDirectoryFormatDate = sYearString + "/" + sDayString + "/" + sMonthString;
+                            sDirectoryFormatDate = sYearString + "/" + sMonthString + "/" + sDayString;
                             alDateRange.Add(sDirectoryFormatDate);
                         }
                         else if (iFormatMode == 1)
                         {
-                            sDayString = sFormatDate.Substring(0, 2);
-                            sMonthString = sFormatDate.Substring(2, 2);
+                            sMonthString = sFormatDate.Substring(0, 2);
+                            sDayString = sFormatDate.Substring(2, 2);
                             sYearString = sFormatDate.Substring(4, 4);
-                            sDirectoryFormatDate = sDayString + "-" + sMonthString + "-" + sYearString;
+                            sDirectoryFormatDate = sMonthString + "-" + sDayString + "-" + sYearString;
                             alDateRange.Add(sDirectoryFormatDate);
                         }
                         else
                         {
-                            sDayString = sFormatDate.Substring(0, 2);
-                            sMonthString = sFormatDate.Substring(2, 2);
-                            if (sMonthString.StartsWith("0"))
+                            sMonthString = sFormatDate.Substring(0, 2);
+                            sDayString = sFormatDate.Substring(2, 2);
+                            if (sDayString.StartsWith("0"))
                             {
-                                sMonthString = sMonthString.Remove(0, 1);
+                                sDayString = sDayString.Remove(0, 1);
                             }
                             sYearString = sFormatDate.Substring(4, 4);
-                            sDirectoryFormatDate = sDayString + "/" + sMonthString + "/" + sYearString;
+                            sDirectoryFormatDate = sMonthString + "/" + sDayString + "/" + sYearString;
                             alDateRange.Add(sDirectoryFormatDate);
                         }
 
                         WriteCaptureFile("Added date '" + sDirectoryFormatDate + "' to the search array", 0);
                     }
 
-                    if ((sDayString.Equals("12")) && (sMonthString.Equals("31")) && (bYearChange != false))
+                    if ((sMonthString.Equals("12")) && (sDayString.Equals("31")) && (bYearChange != false))
                     {
                         iDateCounter = iDateCounter + 1;
                         iDateCounter = iDateCounter - 11000000;
                         iDateCounter = iDateCounter - 300000;
                         bYearChange = false;
                     }
-                    else if (sFormatDate.Length >= 7 && sFormatDate.Length <= 8 && Convert.ToInt32(sMonthString) >= DateTime.DaysInMonth(Convert.ToInt32(sYearString), Convert.ToInt32(sDayString)))
+                    else if (sFormatDate.Length >= 7 && sFormatDate.Length <= 8 && Convert.ToInt32(sDayString) >= DateTime.DaysInMonth(Convert.ToInt32(sYearString), Convert.ToInt32(sMonthString)))
                     {
                         iDateCounter = iDateCounter + 1000000;
-                        iDateCounter = iDateCounter - (Convert.ToInt32(sMonthString) - 1) * 10000;
+                        iDateCounter = iDateCounter - (Convert.ToInt32(sDayString) - 1) * 10000;
                     }
                     else
                     {
@@ -955,12 +953,12 @@ namespace WebEcs
 
         public bool CheckIfFileDownloaded(String sDownloadDirectory, String sFileName)
         {
-            DirectoryInfo DownloadDirectory = new DirectoryInfo(sDownloadDirectory);
-            FileInfo[] alFiles = DownloadDirectory.GetFiles("*");
+            DirectoryInfo diDownloadDirectory = new DirectoryInfo(sDownloadDirectory);
+            FileInfo[] fiFileArray = diDownloadDirectory.GetFiles("*");
 
-            foreach (FileInfo FileIndex in alFiles)
+            foreach (FileInfo fiFile in fiFileArray)
             {
-                if (FileIndex.Name.StartsWith(sFileName))
+                if (fiFile.Name.StartsWith(sFileName))
                 {
                     return true;
                 }
@@ -971,16 +969,16 @@ namespace WebEcs
 
         public bool CheckIfFileDownloaded(String sDownloadDirectory, String sFileName, String sFileMatch)
         {
-            DirectoryInfo DownloadDirectory = new DirectoryInfo(sDownloadDirectory);
-            FileInfo[] alFiles = DownloadDirectory.GetFiles("*");
+            DirectoryInfo diDownloadDirectory = new DirectoryInfo(sDownloadDirectory);
+            FileInfo[] fiFileArray = diDownloadDirectory.GetFiles("*");
 
-            foreach (FileInfo FileIndex in alFiles)
+            foreach (FileInfo fiFile in fiFileArray)
             {
-                if (FileIndex.Name.StartsWith(sFileName))
+                if (fiFile.Name.StartsWith(sFileName))
                 {
                     return true;
                 }
-                else if (FileIndex.Name.Contains(sFileMatch))
+                else if (fiFile.Name.Contains(sFileMatch))
                 {
                     return true;
                 }
