@@ -111,14 +111,14 @@ namespace WebEcs
 					System.Windows.Forms.Application.EnableVisualStyles();
 					System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
 
-					WebViewer.WebViewerForm WebViewerForm = new WebViewer.WebViewerForm(sLogin, sPassword);
+					WebViewer.WebViewerForm webViewerForm = new WebViewer.WebViewerForm(sLogin, sPassword);
 					// Application.Run blocks until the viewer is closed, so LoginSuccess is read
 					// only after the user is done.
-					System.Windows.Forms.Application.Run(WebViewerForm);
+					System.Windows.Forms.Application.Run(webViewerForm);
 					
-					if (WebViewerForm.LoginSuccess == false)
+					if (webViewerForm.LoginSuccess == false)
 					{
-						WriteErrorFile("Login was unsuccessful, login name and/or password is invalid", 5);						
+						WriteErrorFile("Login was unsuccessful, login name and/or password is invalid", USER_LOGIN_ERROR);						
 					}
 				}
 				
@@ -293,7 +293,7 @@ namespace WebEcs
 					WriteCaptureFile("Login was unsuccessful, home page " + webScript.sHomePageTitle + " failed to load", 0);
 				}
 				
-				WriteErrorFile("Login was unsuccessful, login name and/or password is invalid", 5);
+				WriteErrorFile("Login was unsuccessful, login name and/or password is invalid", USER_LOGIN_ERROR);
 				return false;
 			}
 			catch (Exception e)
@@ -342,7 +342,7 @@ namespace WebEcs
 			DirectoryInfo diFileIn;
 			FileInfo[] fiFileArray;
 			string sIdWebTransferFile;
-			AutoFileUpload AutoFileUpload;
+			AutoFileUpload autoFileUpload;
 			
 			//catch and report any exceptions
 			try
@@ -361,13 +361,13 @@ namespace WebEcs
 					Thread.Sleep(1000);
 
 					//create file upload object
-					AutoFileUpload = new AutoFileUpload(this, ieDriver, sIdWebTransferFile);
+					autoFileUpload = new AutoFileUpload(this, ieDriver, sIdWebTransferFile);
 
 					//wait one second for dialog to load, then send filename, return
 					WriteCaptureFile("Setting edit box '" + webScript.sUploadFileEditBox + "' with upload file '" + sIdWebTransferFile + "'", 0);
 					ieDriver.ClickAndSetEditBox(webScript.sUploadFileEditBox, sIdWebTransferFile);
 					Thread.Sleep(1000);					
-					AutoFileUpload.WaitForFileUpload(30);
+					autoFileUpload.WaitForFileUpload(30);
 					Thread.Sleep(1000);
 						
 					WriteCaptureFile("Clicking send button '" + webScript.sUploadFileButton + "' to upload file", 0);
