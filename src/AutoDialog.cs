@@ -144,7 +144,7 @@ namespace WebEcs
                 {
                     return true;
                 }
-                // Dialog is displayed seems to be displayed before IE dialog handle is assigned
+                // Dialog seems to be displayed before IE dialog handle is assigned
                 return false;
             }
 
@@ -174,7 +174,7 @@ namespace WebEcs
                         return true;
                     }
                 }
-                // Dialog is displayed seems to be displayed before IE dialog handle is assigned
+                // Dialog seems to be displayed before IE dialog handle is assigned
                 return false;
             }
 
@@ -209,7 +209,7 @@ namespace WebEcs
                         return true;
                     }
                 }
-                // Dialog is displayed seems to be displayed before IE dialog handle is assigned
+                // Dialog seems to be displayed before IE dialog handle is assigned
                 return false;
             }
 
@@ -253,7 +253,7 @@ namespace WebEcs
                         return true;
                     }
                 }
-                // Dialog is displayed seems to be displayed before IE dialog handle is assigned
+                // Dialog seems to be displayed before IE dialog handle is assigned
                 return false;
             }
 
@@ -282,7 +282,7 @@ namespace WebEcs
                         return true;
                     }
                 }
-                // Dialog is displayed seems to be displayed before IE dialog handle is assigned
+                // Dialog seems to be displayed before IE dialog handle is assigned
                 return false;
             }
 

@@ -169,7 +169,7 @@ namespace WebEcs
             {
                 UIntPtr lResult;
                 object oDocument;
-                Guid IID_IHTMLDocument = new Guid(IID_IHTML_DOCUMENT);
+                Guid oDocumentIid = new Guid(IID_IHTML_DOCUMENT);
 
                 int iMessage = NativeWin32.RegisterWindowMessage(WM_HTML_GETOBJECT);
                 NativeWin32.SendMessageTimeout(hWnd, iMessage, IntPtr.Zero, IntPtr.Zero, NativeWin32.SMTO_ABORTIFHUNG, 1000, out lResult);
@@ -178,7 +178,7 @@ namespace WebEcs
                     return;
                 }
 
-                NativeWin32.ObjectFromLresult(lResult, ref IID_IHTMLDocument, IntPtr.Zero, out oDocument);
+                NativeWin32.ObjectFromLresult(lResult, ref oDocumentIid, IntPtr.Zero, out oDocument);
                 IHTMLDocument2 oHtmlDocument = oDocument as IHTMLDocument2;
                 if (oHtmlDocument != null && oHtmlDocument.activeElement != null)
                 {

@@ -41,8 +41,8 @@ namespace mshtml
 
     public interface IHTMLDocument3
     {
-        IHTMLElementCollection getElementsByName(string v);
-        IHTMLElement getElementById(string v);
+        IHTMLElementCollection getElementsByName(string sName);
+        IHTMLElement getElementById(string sId);
     }
 
     public class HTMLDocumentClass : IHTMLDocument2, IHTMLDocument3
@@ -84,14 +84,14 @@ namespace mshtml
             get { return oActiveElement ?? body; }
         }
 
-        public IHTMLElementCollection getElementsByName(string v)
+        public IHTMLElementCollection getElementsByName(string sName)
         {
-            return Collect(oPage.DocumentNode.Descendants().Where(oNode => oNode.GetAttributeValue("name", null) == v));
+            return Collect(oPage.DocumentNode.Descendants().Where(oNode => oNode.GetAttributeValue("name", null) == sName));
         }
 
-        public IHTMLElement getElementById(string v)
+        public IHTMLElement getElementById(string sId)
         {
-            HtmlNode oNode = oPage.DocumentNode.Descendants().FirstOrDefault(oCandidate => oCandidate.Id == v);
+            HtmlNode oNode = oPage.DocumentNode.Descendants().FirstOrDefault(oCandidate => oCandidate.Id == sId);
             return oNode == null ? null : new HTMLElementClass(this, oNode);
         }
 

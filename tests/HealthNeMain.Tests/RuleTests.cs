@@ -130,6 +130,7 @@ namespace WebEcs.Tests
                 Assert.Contains("<ErrorType>9</ErrorType>", File.ReadAllText(WebEcsBase.WEB_ECS_ERROR_FILE));
             }
         }
+
         [Theory]
         [InlineData("5.5", false, 5)]
         [InlineData("7.0.5730.13", true, 7)]
